@@ -1,0 +1,35 @@
+using System.Diagnostics;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Program.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void KeepsRunningBesideTheMainTool()
+        {
+            using (Collector collector = new Collector())
+            {
+                collector.StartMainTool();
+                Process process = collector.StartCollector();
+                Assert.False(process.WaitForExit(5000));
+            }
+        }
+
+        [Fact]
+        public void ExitsAtOnceWithoutTheMainTool()
+        {
+            using (Collector collector = new Collector())
+            {
+                Process mainTool = collector.StartMainTool();
+                mainTool.Kill();
+                mainTool.WaitForExit();
+                Process process = collector.StartCollector();
+                Assert.True(process.WaitForExit(5000));
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+    }
+}
