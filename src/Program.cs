@@ -212,6 +212,7 @@ namespace _64bitProgram
                     DbConnection.Open();
                 sql = string.Format("delete from counters");
                 SqlCeCommand command = new SqlCeCommand(sql, DbConnection);
+                command.ExecuteNonQuery();
             }
             catch (Exception ex)
             {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Mono.Data.Sqlite;
 
 namespace Program.Tests
 {
@@ -27,6 +28,17 @@ namespace Program.Tests
         public string Database
         {
             get { return Path.Combine(AppDataFolder, "cs64.sdf"); }
+        }
+
+        /// <summary>Runs one statement on the database and gives the first column of its first row.</summary>
+        public object Sql(string sql)
+        {
+            using (SqliteConnection connection = new SqliteConnection("Data Source=" + Database))
+            {
+                connection.Open();
+                using (SqliteCommand command = new SqliteCommand(sql, connection))
+                    return command.ExecuteScalar();
+            }
         }
 
         public Process StartMainTool()

@@ -19,6 +19,19 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ClearsTheValuesOfAnEarlierRun()
+        {
+            using (Collector collector = new Collector())
+            {
+                collector.StartMainTool();
+                collector.Sql("insert into counters (serverinstance, category, counter, instance, value, logtime) values ('OLD', 'MSAS 11:Memory', 'Quota KB', '', 1, 20200101000000)");
+                Process process = collector.StartCollector();
+                Assert.False(process.WaitForExit(3000));
+                Assert.Equal(0L, collector.Sql("select count(*) from counters"));
+            }
+        }
+
+        [Fact]
         public void ExitsAtOnceWithoutTheMainTool()
         {
             using (Collector collector = new Collector())
