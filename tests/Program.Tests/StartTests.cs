@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -42,6 +43,22 @@ namespace Program.Tests
                 Process process = collector.StartCollector();
                 Assert.True(process.WaitForExit(5000));
                 Assert.Equal(0, process.ExitCode);
+            }
+        }
+
+        [Fact]
+        public void LogsAFailedOpenInAFreshErrorLog()
+        {
+            using (Collector collector = new Collector())
+            {
+                string errorLog = Path.Combine(collector.AppDataFolder, "CcErrorLog.txt");
+                File.WriteAllText(errorLog, "from an earlier run");
+                Process process = collector.StartCollector();
+                Assert.True(process.WaitForExit(5000));
+                Assert.Equal(0, process.ExitCode);
+                string log = File.ReadAllText(errorLog);
+                Assert.DoesNotContain("from an earlier run", log);
+                Assert.Contains("|ERROR|_64bitProgram.Program|Unable to open the database file", log);
             }
         }
     }
