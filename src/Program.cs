@@ -375,11 +375,12 @@ namespace _64bitProgram
                     catch (Exception ex)
                     {
                         logger.Error("Perfmon error: " + ex.Message);
+                        return;
                     }
 
-                    // A row is written only when a counter object exists; if connecting failed,
-                    // nothing is stored for that counter and any earlier row for it was already
-                    // cleared at startup.
+                    // A row is written only when the counter was read; if connecting or reading
+                    // failed, nothing is stored for that counter and any earlier row for it keeps
+                    // its own value and logtime.
                     if (pc != null)
                     {
                         // Delete then insert keeps at most one row per server, category and
