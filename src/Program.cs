@@ -403,6 +403,7 @@ namespace _64bitProgram
                             deleteCommandSql.Parameters.AddWithValue("@category", categoryName);
                             deleteCommandSql.Parameters.AddWithValue("@counter", counterName);
                             deleteCommandSql.ExecuteNonQuery();
+                            deleteCommandSql.Dispose();
                             SqlCeCommand insertCommandSql = new SqlCeCommand(insertCommand, DbConnection);
                             insertCommandSql.Parameters.AddWithValue("@serverinstance", serverName.ToUpper());
                             insertCommandSql.Parameters.AddWithValue("@category", categoryName);
@@ -413,6 +414,7 @@ namespace _64bitProgram
                             // the same as ordering by time.
                             insertCommandSql.Parameters.AddWithValue("@logtime", GetIntTimeStamp(DateTime.Now));
                             insertCommandSql.ExecuteNonQuery();
+                            insertCommandSql.Dispose();
                         }
                         catch (Exception ex)
                         {

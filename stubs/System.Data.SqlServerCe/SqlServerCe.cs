@@ -62,7 +62,7 @@ namespace System.Data.SqlServerCe
         }
     }
 
-    public class SqlCeCommand
+    public class SqlCeCommand : IDisposable
     {
         private readonly SqliteCommand command;
 
@@ -86,6 +86,11 @@ namespace System.Data.SqlServerCe
             {
                 throw new SqlCeException(ex.Message, ex);
             }
+        }
+
+        public void Dispose()
+        {
+            command.Dispose();
         }
     }
 }
