@@ -453,7 +453,7 @@ namespace _64bitProgram
                             bool hasInstanceInCategory = category.CategoryName.Contains("$");
                             // A category without "$" belongs to the default instance, so it is
                             // taken only when no instance name was parsed or overridden.
-                            bool adCounter = hasInstanceInCategory == false && this.InstanceName == "";
+                            bool readCategory = hasInstanceInCategory == false && this.InstanceName == "";
 
                             if (hasInstanceInCategory == true && InstanceName.Length > 0)
                             {
@@ -467,17 +467,17 @@ namespace _64bitProgram
                                 // upper-cased but an override from the settings file is used as
                                 // written, so an override must match the category's case exactly.
                                 if (instanceSubstr == this.InstanceName)
-                                    adCounter = true;
+                                    readCategory = true;
                             }
 
-                            if (adCounter)
+                            if (readCategory)
                             {
                                 // The text after the first ":" selects the counter group, e.g.
                                 // "MSAS 11:Memory" gives "Memory". Groups not listed in the switch
                                 // are ignored.
-                                string after = category.CategoryName.Substring(category.CategoryName.IndexOf(':') + 1, category.CategoryName.Length - (category.CategoryName.IndexOf(':') + 1));
+                                string counterGroup = category.CategoryName.Substring(category.CategoryName.IndexOf(':') + 1, category.CategoryName.Length - (category.CategoryName.IndexOf(':') + 1));
 
-                                switch (after)
+                                switch (counterGroup)
                                 {
                                     case "Connection":
                                         LogCounter(ref this.connectionCurrentConnectionsCounter, MachineName, category.CategoryName, "Current Connections");
