@@ -181,8 +181,8 @@ namespace _64bitProgram
 
         private static long GetIntTimeStamp(DateTime dt)
         {
-            // Gives a 14-digit number such as yyyyMMddHHmmss, e.g. 20 followed by month, day,
-            // hour, minute, second; this fits in a long.
+            // Gives a 14-digit number as yyyyMMddHHmmss, e.g. 20261214093005 for 09:30:05 on
+            // 14 December 2026; this fits in a long.
             return long.Parse(dt.ToString("yyyyMMddHHmmss"));
         }
 
