@@ -347,7 +347,7 @@ namespace _64bitProgram
             /// Takes the counter by ref so a counter connected here is stored in the owning field
             /// and reused on later passes.
             /// </summary>
-            private void LogCounter(ref System.Diagnostics.PerformanceCounter pc, string serverName, string categoryName, string counterName)
+            private void LogCounter(ref PerformanceCounter pc, string serverName, string categoryName, string counterName)
             {
                 float theValue = 0;
 
